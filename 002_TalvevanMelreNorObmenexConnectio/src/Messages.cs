@@ -1,0 +1,3 @@
+namespace Talvevan.MelreNor.Obmenex.Connection
+{
+}
