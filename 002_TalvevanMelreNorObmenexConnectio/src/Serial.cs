@@ -104,7 +104,7 @@ namespace Talvevan.MelreNor.Obmenex.Connection
 
         public InterfaceType BusInterfaceType
         {
-            get { return InterfaceType.RS485; }
+            get { return InterfaceType.Serial; }
         }
 
         public string BusLocation
@@ -209,8 +209,8 @@ namespace Talvevan.MelreNor.Obmenex.Connection
                     if (Processed)
                     {
                         // With no handler registered, dequeued responses are discarded.
-                        if (responseHandlerMethod != null) responseHandlerMethod(GetDeviceType(receivePacketInfo.sourceAddress),
-                                                                                 GetZone(receivePacketInfo.sourceAddress),
+                        if (responseHandlerMethod != null) responseHandlerMethod(BusAddress.GetDeviceType(receivePacketInfo.sourceAddress),
+                                                                                 BusAddress.GetZone(receivePacketInfo.sourceAddress),
                                                                                  receivePacketInfo.frameType,
                                                                                  receivePacketInfo.packetLength,
                                                                                  receivePacketInfo.packet,
@@ -255,7 +255,7 @@ namespace Talvevan.MelreNor.Obmenex.Connection
             {
                 // Convert.ToByte throws OverflowException for addresses outside 0..255. MelreNor
                 // zone 0, for example, maps to -1.
-                sendPacketInfo.targetAddress = Convert.ToByte(GetAddress(deviceType, zone));
+                sendPacketInfo.targetAddress = Convert.ToByte(BusAddress.GetAddress(deviceType, zone));
             }
 
             // Lengths above 65535 wrap in this cast.
@@ -928,7 +928,7 @@ namespace Talvevan.MelreNor.Obmenex.Connection
                 foreach (string serialPort in availablePorts)
                 {
                     // Id "3" with display name "COM3".
-                    obmenexLocation = new ObmenexLocation(InterfaceType.RS485, serialPort, "COM" + serialPort);
+                    obmenexLocation = new ObmenexLocation(InterfaceType.Serial, serialPort, "COM" + serialPort);
                     availableLocations.Add(obmenexLocation);
                 }
             }
@@ -980,78 +980,6 @@ namespace Talvevan.MelreNor.Obmenex.Connection
         public bool IsOpen
         {
             get { return portOpen; }
-        }
-
-        /// <summary>
-        /// Maps a device and zone to a bus address. For zone 1: Controller gives 4, Cmi gives 12,
-        /// MelreNor gives 0 and other types give 16. BroadCast gives 0.
-        /// </summary>
-        private Int32 GetAddress(DeviceType deviceType, Int32 zone)
-        {
-            Int32 address = 0;
-
-            switch (deviceType)
-            {
-                case DeviceType.BroadCast:
-                    break;
-
-                case DeviceType.Controller:
-                    address = zone + 3;
-                    break;
-
-                case DeviceType.MelreNor:
-                    address = zone - 1;
-                    break;
-
-                case DeviceType.Cmi:       
-                    address = zone + 11;     
-                    break;
-
-                default:
-                    address = zone + 15;
-                    break;
-            }
-
-            return address;
-        }
-
-        /// <summary>
-        /// Address ranges are 0..3, 4..11, 12..15 and 16 up. Address 4 gives zone 1, 12 gives zone
-        /// 1 and 20 gives zone 5.
-        /// </summary>
-        private Int32 GetZone(Int32 address)
-        {
-            Int32 zone;
-
-            if (address <= 3)
-                zone = address;
-            else if (address <= 11)
-                zone = address - 3;
-            else if (address <= 15)
-                zone = address - 11;
-            else
-                zone = address - 15;
-
-            return zone;
-        }
-
-        /// <summary>
-        /// Uses the same ranges as GetZone; change both together.
-        /// </summary>
-        private DeviceType GetDeviceType(Int32 address)
-        {
-            DeviceType       deviceType;
-
-            if (address <= 3)
-                deviceType = DeviceType.MelreNor;
-            else if (address <= 11)
-                deviceType = DeviceType.Controller;
-            else if (address <= 15)
-                deviceType = DeviceType.Cmi;
-            else
-                deviceType = DeviceType.BroadCast;
-
-            return deviceType;
         }
     }
 }

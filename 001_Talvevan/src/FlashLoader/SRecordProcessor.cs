@@ -447,22 +447,22 @@ namespace Talvevan.FlashLoader
                 Connection = (ObmenexConnection)ObmenexFactory.GetObmenexConnection(Location);
                 Connection.DeviceJoinedBus += new ObmenexEventHandler(Connection_DeviceJoinedBus);
 
-                // USB and packing-Ethernet make one DiscoverDevices call for any type with
+                // USB and Ethernet make one DiscoverDevices call for any type with
                 // arguments 1 and 17, while other interfaces first query the two named module
                 // types, with 1, 8 and 1, 4, before the same general call.
                 switch ( Location.Interface )
                 {
-                    case InterfaceType.USB:
+                    case InterfaceType.Usb:
                         Connection.DiscoverDevices(DeviceType.ANY, 1, 17);
                         break;
 
-                    case InterfaceType.PACKING_ETHERNET:
+                    case InterfaceType.Enet:
                         Connection.DiscoverDevices(DeviceType.ANY, 1, 17);
                         break;
 
                     default:
-                        Connection.DiscoverDevices(DeviceType.UPSTAIRS_MODULE, 1, 8);
-                        Connection.DiscoverDevices(DeviceType.ANALOG_INPUT_MODULE, 1, 4);
+                        Connection.DiscoverDevices(DeviceType.Controller, 1, 8);
+                        Connection.DiscoverDevices(DeviceType.Cmi, 1, 4);
                         Connection.DiscoverDevices(DeviceType.ANY, 1, 17);
                         break;
                 }
@@ -751,16 +751,16 @@ namespace Talvevan.FlashLoader
             Response = null;
 
             // Map the LDU type to the frame type
-            ObmenexLinkFrameType LinkFrameType = ObmenexLinkFrameType.SAVE_YES;
-            // Data frames expecting a reply map to SAVE_YES and those not expecting one to
-            // SAVE_NO; any other LDU type keeps the SAVE_YES default.
+            ObmenexLinkFrameType LinkFrameType = ObmenexLinkFrameType.RequestExpectingReply;
+            // Data frames expecting a reply map to RequestExpectingReply and those not
+            // expecting one to RequestNotExpectingReply; any other LDU type keeps the first.
             switch (Request.LduFrameType)
             {
                 case ObmenexLduFrame.eLduFrameType.eLDU_FRAME_TYPE_DATA_EXPECTING_REPLY:
-                    LinkFrameType = ObmenexLinkFrameType.SAVE_YES; break;
+                    LinkFrameType = ObmenexLinkFrameType.RequestExpectingReply; break;
 
                 case ObmenexLduFrame.eLduFrameType.eLDU_FRAME_TYPE_DATA_NOT_EXPECTING_REPLY:
-                    LinkFrameType = ObmenexLinkFrameType.SAVE_NO; break;
+                    LinkFrameType = ObmenexLinkFrameType.RequestNotExpectingReply; break;
             }
 
             // Send the frame

@@ -13,6 +13,7 @@
 
 #region Using Directives
 
+using Talvevan.SRecord;
 
 #endregion
 
@@ -203,6 +204,119 @@ namespace Talvevan.Obmenex.Frames
             // The label says Get Status rather than Bootloader Status, so a text search for the
             // class name will not match it.
             return "Obmenex Get Status Request ADU Frame";
+        }
+
+        #endregion
+    }
+
+    /// <summary>
+    /// A Flash Data Request.  Carries one S-Record's data, or one block of a
+    /// binary image, to be programmed at its address: the four address bytes,
+    /// most significant first, then the data.
+    /// </summary>
+    public class FlashDataRequest : ObmenexAduFrame
+    {
+        #region Constructors
+
+        /// <summary>
+        /// The Constructor for a FlashDataRequest from a data S-Record.
+        /// </summary>
+        public FlashDataRequest(AbstractSRecord Record) : this(Record.Address, Record.Data)
+        {
+        }
+
+        /// <summary>
+        /// The Constructor for a FlashDataRequest from an address and its data.
+        /// </summary>
+        public FlashDataRequest(uint Address, byte[] Data) : base(FlashDataRequest.BuildAdu(Address, Data))
+        {
+            this.Address = Address;
+            this.LduFrameType = ObmenexLduFrame.eLduFrameType.eLDU_FRAME_TYPE_DATA_EXPECTING_REPLY;
+        }
+
+        #endregion
+
+        #region Public Properties
+
+        /// <summary>
+        /// The address the data is programmed at; the device's reply names it again.
+        /// </summary>
+        public uint Address { get; private set; }
+
+        #endregion
+
+        #region Private Static Methods
+
+        /// <summary>
+        /// Lays out the request header, the address and the data.
+        /// </summary>
+        private static byte[] BuildAdu(uint Address, byte[] Data)
+        {
+            byte[] Adu = new byte[6 + Data.Length];
+
+            Adu[0] = 0x01;
+            Adu[1] = 0xED;
+            Adu[2] = (byte)(Address >> 24);
+            Adu[3] = (byte)(Address >> 16);
+            Adu[4] = (byte)(Address >> 8);
+            Adu[5] = (byte)Address;
+            Data.CopyTo(Adu, 6);
+
+            return Adu;
+        }
+
+        #endregion
+
+        #region Public Methods
+
+        /// <summary>
+        /// A method for displaying the ADU frame request as a string.
+        /// </summary>
+        /// <returns>The FlashDataRequest as a string.</returns>
+        public override string ToString()
+        {
+            return "Obmenex Flash Data Request ADU Frame";
+        }
+
+        #endregion
+    }
+
+    /// <summary>
+    /// A Switch To Boot Request.  Makes the device start its bootloader when
+    /// it next leaves it.  This request does not expect a reply.
+    /// </summary>
+    public class SwitchToBootRequest : ObmenexAduFrame
+    {
+        #region Private Static Members
+
+        /// <summary>
+        /// The Adu Header of the switch to boot request.
+        /// </summary>
+        private static byte[] Adu = { 0x03, 0xEB };
+
+        #endregion
+
+        #region Constructors
+
+        /// <summary>
+        /// The Constructor for the SwitchToBootRequest.
+        /// </summary>
+        public SwitchToBootRequest() : base(SwitchToBootRequest.Adu)
+        {
+            this.LduFrameType = ObmenexLduFrame.eLduFrameType.eLDU_FRAME_TYPE_DATA_NOT_EXPECTING_REPLY;
+        }
+
+        #endregion
+
+        #region Public Methods
+
+        /// <summary>
+        /// A method for displaying the ADU frame request as a string.
+        /// </summary>
+        /// <returns>The SwitchToBootRequest as a string.</returns>
+        public override string ToString()
+        {
+            return "Obmenex Switch To Boot Request ADU Frame";
         }
 
         #endregion
