@@ -46,9 +46,16 @@ namespace Talvevan.MelreNor.Obmenex.Connection
         IntegerList,
     }
 
+    /// <summary>
+    /// The attributes a member may report, each with a value of its own.
+    /// </summary>
     public enum AttributeId
     {
         Value,
+        Name,
+        Units,
+        Minimum,
+        Maximum,
     }
 
     #endregion Enumerations
@@ -102,13 +109,59 @@ namespace Talvevan.MelreNor.Obmenex.Connection
     /// </summary>
     public class Cmi
     {
+        public Cmi(Int32 classId, Int32 instance, Int32 member)
+        {
+            ClassId = classId;
+            Instance = instance;
+            Member = member;
+        }
+
+        public Int32 ClassId { get; private set; }
+
+        public Int32 Instance { get; private set; }
+
+        public Int32 Member { get; private set; }
+
+        /// <summary>
+        /// class.instance.member, for example 1.2.3.
+        /// </summary>
+        public override string ToString()
+        {
+            return ClassId + "." + Instance + "." + Member;
+        }
     }
 
     /// <summary>
-    /// A member's value and attributes as the device reports them.
+    /// A member's attributes as the device reports them, by AttributeId. Value and Representation
+    /// come from the Value attribute, when it was asked for.
     /// </summary>
     public class ObmenexAttributes
     {
+        public ObmenexAttributes(Cmi member)
+        {
+            Member = member;
+            Attributes = new Dictionary<AttributeId, object>();
+        }
+
+        public Cmi Member { get; private set; }
+
+        /// <summary>
+        /// Each value is an Int64, Single, string, Cmi or List of Int32, as its DataRepresentation
+        /// says.
+        /// </summary>
+        public Dictionary<AttributeId, object> Attributes { get; private set; }
+
+        public DataRepresentation Representation { get; internal set; }
+
+        public object Value
+        {
+            get
+            {
+                object value;
+                Attributes.TryGetValue(AttributeId.Value, out value);
+                return value;
+            }
+        }
     }
 
     #endregion Values

@@ -14,14 +14,54 @@ namespace Talvevan.MelreNor.Obmenex.Connection
         #region Function codes
 
         // Frames: byte 0 is the frame type (0x01 request expecting a reply, 0x02 reply, 0x03
-        // request expecting none), byte 1 the function code, then the payload, big-endian.
+        // request expecting none), byte 1 the function code, then the payload, big-endian. Ids
+        // (class, instance, member, interface set, page, menu, function block, zone) are 2 bytes,
+        // counts 1 byte. A value is its DataRepresentation byte (Integer 0, Float 1, String 2,
+        // Cmi 3, IntegerList 4) then Integer: 8 bytes; Float: 4 bytes IEEE 754; String: length +
+        // ASCII; Cmi: class instance member; IntegerList: count + 4 bytes each. A member record is
+        // class instance member, a count, then each attribute as its AttributeId byte (Value 0,
+        // Name 1, Units 2, Minimum 3, Maximum 4) and its value.
         //
-        // 0x01 identity  request 01 01
-        //                reply   02 01 hardwareId firmwareId releaseVersion prototypeVersion
-        //                        buildNumber serialNumber(4) dateCode(2) flags
-        //                        partNumber(length byte + ASCII) name(length byte + ASCII)
+        // code  request payload                          reply payload
+        // 0x01  -                                        hardwareId firmwareId releaseVersion
+        //                                                prototypeVersion buildNumber serialNumber(4)
+        //                                                dateCode(2) flags partNumber(length + ASCII)
+        //                                                name(length + ASCII); flags bit 0: multiple
+        //                                                attributes supported, bit 1: consumer data
+        // 0x02  -                                        count, class ids
+        // 0x03  class                                    count, instances
+        // 0x04  class instance member                    member record with Value (read value)
+        // 0x05  class instance member value              member record with the new Value
+        // 0x06  class                                    count, member ids
+        // 0x07  class                                    name id
+        // 0x08  class instance member                    member record with every attribute
+        // 0x09  count, Cmis; count, AttributeId bytes    count, member records with those attributes
+        // 0x0A  interfaceSet                             count, page ids
+        // 0x0B  interfaceSet page                        count, menu ids
+        // 0x0C  interfaceSet menu menuInstance           count, element Cmis
+        // 0x0D  functionBlock startingInstance           count, member records with Value
+        // 0x0E  -                                        - (device reset)
+        // 0x0F  newZone, expecting no reply              none
         private const byte cFRAME_TYPE_REQUEST = 0x01;
+        private const byte cFRAME_TYPE_REQUEST_NO_REPLY = 0x03;
         private const byte cFUNCTION_IDENTITY = 0x01;
+        private const byte cFUNCTION_DEVICE_CLASSES = 0x02;
+        private const byte cFUNCTION_CLASS_INSTANCES = 0x03;
+        private const byte cFUNCTION_GET_VALUE = 0x04;
+        private const byte cFUNCTION_SET_VALUE = 0x05;
+        private const byte cFUNCTION_CLASS_MEMBERS = 0x06;
+        private const byte cFUNCTION_CLASS_NAME = 0x07;
+        private const byte cFUNCTION_ALL_ATTRIBUTES = 0x08;
+        private const byte cFUNCTION_MULTIPLE_ATTRIBUTES = 0x09;
+        private const byte cFUNCTION_UI_PAGES = 0x0A;
+        private const byte cFUNCTION_UI_MENUS = 0x0B;
+        private const byte cFUNCTION_MENU_ELEMENTS = 0x0C;
+        private const byte cFUNCTION_CONSUMER_DATA = 0x0D;
+        private const byte cFUNCTION_RESET = 0x0E;
+        private const byte cFUNCTION_CHANGE_ZONE = 0x0F;
+
+        private const byte cFLAG_MULTIPLE_SUPPORTED = 0x01;
+        private const byte cFLAG_CONSUMER_DATA_SUPPORTED = 0x02;
 
         #endregion Function codes
 
@@ -35,6 +75,11 @@ namespace Talvevan.MelreNor.Obmenex.Connection
         /// Devices that answered discovery, by bus address.
         /// </summary>
         private readonly Dictionary<Int32, ObmenexEventArgs> devicesOnBus = new Dictionary<Int32, ObmenexEventArgs>();
+
+        /// <summary>
+        /// The flags byte of each discovered device's identity reply, by bus address.
+        /// </summary>
+        private readonly Dictionary<Int32, byte> deviceFlags = new Dictionary<Int32, byte>();
         private uint lastTransactionId = 0;
 
         #endregion Private variables
@@ -129,104 +174,149 @@ namespace Talvevan.MelreNor.Obmenex.Connection
 
         #region Device object model
 
+        // Each query is one request; its callback gets the decoded answer with Success, or null
+        // (false, 0) with Timeout.
+
         public void GetDeviceClasses(DeviceType deviceType, Int32 zone, DeviceClassesResponse deviceClassesResponseCallback)
         {
-            throw new NotImplementedException();
+            Query(deviceType, zone, Request(cFUNCTION_DEVICE_CLASSES),
+                (reply, status) => deviceClassesResponseCallback(deviceType, zone, reply == null ? null : reply.Ids(), status));
         }
 
         public void GetClassInstances(DeviceType deviceType, Int32 zone, Int32 classId, ClassInstanceResponse classInstanceResponseCallback)
         {
-            throw new NotImplementedException();
+            Query(deviceType, zone, Request(cFUNCTION_CLASS_INSTANCES).Id(classId),
+                (reply, status) => classInstanceResponseCallback(deviceType, zone, classId, reply == null ? null : reply.Ids(), status));
         }
 
         public void GetClassMembers(DeviceType deviceType, Int32 zone, Int32 classId, ClassMembersResponse classMembersResponseCallback)
         {
-            throw new NotImplementedException();
+            Query(deviceType, zone, Request(cFUNCTION_CLASS_MEMBERS).Id(classId),
+                (reply, status) => classMembersResponseCallback(deviceType, zone, classId, reply == null ? null : reply.Ids(), status));
         }
 
         public void GetClassNameId(DeviceType deviceType, Int32 zone, Int32 classId, ClassNameResponse classNameResponseCallback)
         {
-            throw new NotImplementedException();
+            Query(deviceType, zone, Request(cFUNCTION_CLASS_NAME).Id(classId),
+                (reply, status) => classNameResponseCallback(deviceType, zone, classId, reply == null ? 0 : reply.Id(), status));
         }
 
         public void GetAllAttributes(DeviceType deviceType, Int32 zone, Int32 classId, Int32 instance, Int32 member, GetAllAttributesResponse getAllAttributesResponseCallback)
         {
-            throw new NotImplementedException();
+            Query(deviceType, zone, Request(cFUNCTION_ALL_ATTRIBUTES).Id(classId).Id(instance).Id(member),
+                (reply, status) => getAllAttributesResponseCallback(deviceType, zone, reply == null ? null : reply.Attributes(), status));
         }
 
         public void GetValue(DeviceType deviceType, Int32 zone, Int32 classId, Int32 instance, Int32 member, GetSetValueResponse getValueResponseCallback)
         {
-            throw new NotImplementedException();
+            Query(deviceType, zone, Request(cFUNCTION_GET_VALUE).Id(classId).Id(instance).Id(member),
+                (reply, status) => getValueResponseCallback(deviceType, zone, reply == null ? null : reply.Attributes(), status));
         }
 
         public void SetValue(DeviceType deviceType, Int32 zone, Int32 classId, Int32 instance, Int32 member, DataRepresentation dataType, Int64 value, GetSetValueResponse setValueResponseCallback)
         {
-            throw new NotImplementedException();
+            SetAnyValue(deviceType, zone, classId, instance, member, dataType, value, setValueResponseCallback);
         }
 
         public void SetValue(DeviceType deviceType, Int32 zone, Int32 classId, Int32 instance, Int32 member, DataRepresentation dataType, Single value, GetSetValueResponse setValueResponseCallback)
         {
-            throw new NotImplementedException();
+            SetAnyValue(deviceType, zone, classId, instance, member, dataType, value, setValueResponseCallback);
         }
 
         public void SetValue(DeviceType deviceType, Int32 zone, Int32 classId, Int32 instance, Int32 member, DataRepresentation dataType, string value, GetSetValueResponse setValueResponseCallback)
         {
-            throw new NotImplementedException();
+            SetAnyValue(deviceType, zone, classId, instance, member, dataType, value, setValueResponseCallback);
         }
 
         public void SetValue(DeviceType deviceType, Int32 zone, Int32 classId, Int32 instance, Int32 member, DataRepresentation dataType, Cmi value, GetSetValueResponse setValueResponseCallback)
         {
-            throw new NotImplementedException();
+            SetAnyValue(deviceType, zone, classId, instance, member, dataType, value, setValueResponseCallback);
         }
 
         public void SetValue(DeviceType deviceType, Int32 zone, Int32 classId, Int32 instance, Int32 member, DataRepresentation dataType, List<Int32> value, GetSetValueResponse setValueResponseCallback)
         {
-            throw new NotImplementedException();
+            SetAnyValue(deviceType, zone, classId, instance, member, dataType, value, setValueResponseCallback);
         }
 
+        /// <summary>
+        /// From the flags of the device's identity reply; false for a device not discovered.
+        /// </summary>
         public bool GetMultipleSupported(DeviceType deviceType, Int32 zone)
         {
-            throw new NotImplementedException();
+            return HasFlag(deviceType, zone, cFLAG_MULTIPLE_SUPPORTED);
         }
 
         public void GetMultipleMembersAttributes(DeviceType deviceType, Int32 zone, List<Cmi> members, List<AttributeId> attributes, GetMultipleAttributesResponse getMultipleAttributesResponseCallback)
         {
-            throw new NotImplementedException();
+            PayloadWriter request = Request(cFUNCTION_MULTIPLE_ATTRIBUTES).Count(members.Count);
+            foreach (Cmi member in members) request.Cmi(member);
+            request.Count(attributes.Count);
+            foreach (AttributeId attribute in attributes) request.Count((Int32)attribute);
+
+            Query(deviceType, zone, request,
+                (reply, status) => getMultipleAttributesResponseCallback(deviceType, zone, reply == null ? null : reply.AttributesList(), status));
         }
 
         public void GetUiPageInfo(DeviceType deviceType, Int32 zone, Int32 interfaceSet, UiPageInfoResponse uiPageInfoResponseCallback)
         {
-            throw new NotImplementedException();
+            Query(deviceType, zone, Request(cFUNCTION_UI_PAGES).Id(interfaceSet),
+                (reply, status) => uiPageInfoResponseCallback(deviceType, zone, interfaceSet, reply == null ? null : reply.Ids(), status));
         }
 
         public void GetUiMenuInfo(DeviceType deviceType, Int32 zone, Int32 interfaceSet, Int32 pageId, UiMenuInfoResponse uiMenuInfoResponseCallback)
         {
-            throw new NotImplementedException();
+            Query(deviceType, zone, Request(cFUNCTION_UI_MENUS).Id(interfaceSet).Id(pageId),
+                (reply, status) => uiMenuInfoResponseCallback(deviceType, zone, pageId, reply == null ? null : reply.Ids(), status));
         }
 
         public void GetMenuElements(DeviceType deviceType, Int32 zone, Int32 interfaceSet, Int32 menuId, Int32 menuInstance, MenuElementsResponse menuElementsResponseCallback)
         {
-            throw new NotImplementedException();
+            Query(deviceType, zone, Request(cFUNCTION_MENU_ELEMENTS).Id(interfaceSet).Id(menuId).Id(menuInstance),
+                (reply, status) => menuElementsResponseCallback(deviceType, zone, menuId, menuInstance, reply == null ? null : reply.Cmis(), status));
         }
 
+        /// <summary>
+        /// From the flags of the device's identity reply; false for a device not discovered.
+        /// </summary>
         public bool GetConsumerDataSupported(DeviceType deviceType, Int32 zone)
         {
-            throw new NotImplementedException();
+            return HasFlag(deviceType, zone, cFLAG_CONSUMER_DATA_SUPPORTED);
         }
 
         public void GetConsumerData(DeviceType deviceType, Int32 zone, Int32 functionBlock, Int32 startingInstance, ConsumerDataResponse consumerDataResponseCallback)
         {
-            throw new NotImplementedException();
+            Query(deviceType, zone, Request(cFUNCTION_CONSUMER_DATA).Id(functionBlock).Id(startingInstance),
+                (reply, status) => consumerDataResponseCallback(deviceType, zone, functionBlock, reply == null ? null : reply.AttributesList(), status));
         }
 
         public void ResetDevice(DeviceType deviceType, Int32 zone, DeviceResetCallback callback)
         {
-            throw new NotImplementedException();
+            Query(deviceType, zone, Request(cFUNCTION_RESET), (reply, status) => callback(deviceType, zone, status));
         }
 
+        /// <summary>
+        /// The device answers nothing; a device discovered at the current zone is known at the new
+        /// one from then on.
+        /// </summary>
         public void ChangeZone(DeviceType deviceType, Int32 currentZoneNumber, Int32 newZoneNumber)
         {
-            throw new NotImplementedException();
+            byte[] request = new PayloadWriter(cFRAME_TYPE_REQUEST_NO_REPLY, cFUNCTION_CHANGE_ZONE).Id(newZoneNumber).ToArray();
+            SendFrame(deviceType, currentZoneNumber, ObmenexLinkFrameType.RequestNotExpectingReply, request, null);
+
+            lock (sync)
+            {
+                Int32 oldAddress = BusAddress.GetAddress(deviceType, currentZoneNumber);
+                ObmenexEventArgs device;
+
+                if (devicesOnBus.TryGetValue(oldAddress, out device))
+                {
+                    devicesOnBus.Remove(oldAddress);
+                    device.zone = newZoneNumber;
+                    devicesOnBus[BusAddress.GetAddress(deviceType, newZoneNumber)] = device;
+                    deviceFlags[BusAddress.GetAddress(deviceType, newZoneNumber)] = deviceFlags[oldAddress];
+                    deviceFlags.Remove(oldAddress);
+                }
+            }
         }
 
         #endregion Device object model
@@ -251,7 +341,10 @@ namespace Talvevan.MelreNor.Obmenex.Connection
 
                 Int32 address = BusAddress.GetAddress(request.deviceType, request.zone);
                 if (frameType != ObmenexLinkFrameType.Reply && devicesOnBus.TryGetValue(address, out leftBus))
+                {
                     devicesOnBus.Remove(address);
+                    deviceFlags.Remove(address);
+                }
             }
 
             if (leftBus != null && DeviceLeftBus != null) DeviceLeftBus(this, leftBus);
@@ -287,9 +380,41 @@ namespace Talvevan.MelreNor.Obmenex.Connection
             e.partNumber = ReadText(adu, ref index);
             e.name = ReadText(adu, ref index);
 
-            lock (sync) devicesOnBus[BusAddress.GetAddress(deviceType, zone)] = e;
+            lock (sync)
+            {
+                devicesOnBus[BusAddress.GetAddress(deviceType, zone)] = e;
+                deviceFlags[BusAddress.GetAddress(deviceType, zone)] = adu[13];
+            }
 
             if (DeviceJoinedBus != null) DeviceJoinedBus(this, e);
+        }
+
+        private static PayloadWriter Request(byte functionCode)
+        {
+            return new PayloadWriter(cFRAME_TYPE_REQUEST, functionCode);
+        }
+
+        /// <summary>
+        /// Sends one object-model request; answer gets the reply to read, or null on a timeout.
+        /// </summary>
+        private void Query(DeviceType deviceType, Int32 zone, PayloadWriter request, Action<PayloadReader, CallbackStatusInfo> answer)
+        {
+            SendFrame(deviceType, zone, ObmenexLinkFrameType.RequestExpectingReply, request.ToArray(),
+                delegate(byte[] adu, CallbackStatusInfo statusInfo) { answer(adu == null ? null : new PayloadReader(adu), statusInfo); });
+        }
+
+        private void SetAnyValue(DeviceType deviceType, Int32 zone, Int32 classId, Int32 instance, Int32 member, DataRepresentation dataType, object value, GetSetValueResponse setValueResponseCallback)
+        {
+            Query(deviceType, zone, Request(cFUNCTION_SET_VALUE).Id(classId).Id(instance).Id(member).Value(dataType, value),
+                (reply, status) => setValueResponseCallback(deviceType, zone, reply == null ? null : reply.Attributes(), status));
+        }
+
+        private bool HasFlag(DeviceType deviceType, Int32 zone, byte flag)
+        {
+            byte flags;
+
+            lock (sync)
+                return deviceFlags.TryGetValue(BusAddress.GetAddress(deviceType, zone), out flags) && (flags & flag) != 0;
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 
 namespace Talvevan.MelreNor.Obmenex.Connection
 {
@@ -9,6 +10,11 @@ namespace Talvevan.MelreNor.Obmenex.Connection
     /// </summary>
     public class ObmenexSynchronous : IObmenexSyncData
     {
+        /// <summary>
+        /// Longer than a link takes to report a request timed out.
+        /// </summary>
+        private const Int32 cWAIT_FOR_ANSWER_MS = 5000;
+
         private readonly IObmenexData connection;
 
         public ObmenexSynchronous(IObmenexData connection)
@@ -57,69 +63,93 @@ namespace Talvevan.MelreNor.Obmenex.Connection
 
         public List<Int32> GetDeviceClasses(DeviceType deviceType, Int32 zone)
         {
-            throw new NotImplementedException();
+            return Wait<List<Int32>>(answer => connection.GetDeviceClasses(deviceType, zone, (t, z, classIds, status) => answer(classIds, status)));
         }
 
         public List<Int32> GetClassInstances(DeviceType deviceType, Int32 zone, Int32 classId)
         {
-            throw new NotImplementedException();
+            return Wait<List<Int32>>(answer => connection.GetClassInstances(deviceType, zone, classId, (t, z, c, instances, status) => answer(instances, status)));
         }
 
         public List<Int32> GetClassMembers(DeviceType deviceType, Int32 zone, Int32 classId)
         {
-            throw new NotImplementedException();
+            return Wait<List<Int32>>(answer => connection.GetClassMembers(deviceType, zone, classId, (t, z, c, members, status) => answer(members, status)));
         }
 
         public Int32 GetClassNameId(DeviceType deviceType, Int32 zone, Int32 classId)
         {
-            throw new NotImplementedException();
+            return Wait<Int32>(answer => connection.GetClassNameId(deviceType, zone, classId, (t, z, c, nameId, status) => answer(nameId, status)));
         }
 
         public ObmenexAttributes GetAllAttributes(DeviceType deviceType, Int32 zone, Int32 classId, Int32 instance, Int32 member)
         {
-            throw new NotImplementedException();
+            return Wait<ObmenexAttributes>(answer => connection.GetAllAttributes(deviceType, zone, classId, instance, member, (t, z, attributes, status) => answer(attributes, status)));
         }
 
         public ObmenexAttributes GetValue(DeviceType deviceType, Int32 zone, Int32 classId, Int32 instance, Int32 member)
         {
-            throw new NotImplementedException();
+            return Wait<ObmenexAttributes>(answer => connection.GetValue(deviceType, zone, classId, instance, member, (t, z, value, status) => answer(value, status)));
         }
 
         public void SetValue(DeviceType deviceType, Int32 zone, Int32 classId, Int32 instance, Int32 member, DataRepresentation dataType, Int64 value)
         {
-            throw new NotImplementedException();
+            Wait<ObmenexAttributes>(answer => connection.SetValue(deviceType, zone, classId, instance, member, dataType, value, (t, z, v, status) => answer(v, status)));
         }
 
         public void SetValue(DeviceType deviceType, Int32 zone, Int32 classId, Int32 instance, Int32 member, DataRepresentation dataType, Single value)
         {
-            throw new NotImplementedException();
+            Wait<ObmenexAttributes>(answer => connection.SetValue(deviceType, zone, classId, instance, member, dataType, value, (t, z, v, status) => answer(v, status)));
         }
 
         public void SetValue(DeviceType deviceType, Int32 zone, Int32 classId, Int32 instance, Int32 member, DataRepresentation dataType, string value)
         {
-            throw new NotImplementedException();
+            Wait<ObmenexAttributes>(answer => connection.SetValue(deviceType, zone, classId, instance, member, dataType, value, (t, z, v, status) => answer(v, status)));
         }
 
         public void SetValue(DeviceType deviceType, Int32 zone, Int32 classId, Int32 instance, Int32 member, DataRepresentation dataType, Cmi value)
         {
-            throw new NotImplementedException();
+            Wait<ObmenexAttributes>(answer => connection.SetValue(deviceType, zone, classId, instance, member, dataType, value, (t, z, v, status) => answer(v, status)));
         }
 
         public void SetValue(DeviceType deviceType, Int32 zone, Int32 classId, Int32 instance, Int32 member, DataRepresentation dataType, List<Int32> value)
         {
-            throw new NotImplementedException();
+            Wait<ObmenexAttributes>(answer => connection.SetValue(deviceType, zone, classId, instance, member, dataType, value, (t, z, v, status) => answer(v, status)));
         }
 
         public void ResetDevice(DeviceType deviceType, Int32 zone)
         {
-            throw new NotImplementedException();
+            Wait<bool>(answer => connection.ResetDevice(deviceType, zone, (t, z, status) => answer(true, status)));
         }
 
         public void ChangeZone(DeviceType deviceType, Int32 currentZoneNumber, Int32 newZoneNumber)
         {
-            throw new NotImplementedException();
+            connection.ChangeZone(deviceType, currentZoneNumber, newZoneNumber);
         }
 
         #endregion Device object model
+
+        /// <summary>
+        /// Asks through the wrapped connection and waits for its callback. What the connection
+        /// throws comes through; a timeout, or no callback within cWAIT_FOR_ANSWER_MS, throws an
+        /// ApplicationException.
+        /// </summary>
+        private T Wait<T>(Action<Action<T, CallbackStatusInfo>> ask)
+        {
+            T result = default(T);
+            CallbackStatusInfo resultStatus = null;
+            ManualResetEvent answered = new ManualResetEvent(false);
+
+            ask((answer, status) =>
+            {
+                result = answer;
+                resultStatus = status;
+                answered.Set();
+            });
+
+            if (!answered.WaitOne(cWAIT_FOR_ANSWER_MS) || resultStatus.Status != CallbackStatus.Success)
+                throw new ApplicationException("The device did not answer");
+
+            return result;
+        }
     }
 }

@@ -2,12 +2,13 @@
  * STAND-IN for the bus-connected modules, which are not rebuilt here. A console program that
  * listens on a loopback TCP port and plays the devices given on its command line, with the framing
  * of the Enet and Usb links: bus address (1 byte), ADU length (2 bytes, big-endian), ADU. Each
- * device answers the identity request and the bootloader function codes, keeps the bytes it is
- * sent by address, and prints what it does.
+ * device answers the identity request, the bootloader function codes and, from the object model
+ * given with it (DeviceModel.cs), the object-model requests; it keeps the bytes it is sent by
+ * address, and prints what it does.
  *
  * Usage: mono DeviceStandIn.exe PORT DEVICE...
- *   DEVICE is address:hardwareId[:partNumber[:name[:firmwareId[:release.prototype.build[:serialNumber[:dateCode]]]]]]
- *   e.g. 16:146:MVP-AIN4:Analog 17:99:XYZ-1:Other
+ *   DEVICE is address:hardwareId[:partNumber[:name[:firmwareId[:release.prototype.build[:serialNumber[:dateCode]]]]]][=MODELFILE]
+ *   e.g. 16:146:MVP-AIN4:Analog=samples/model.txt 17:99:XYZ-1:Other
  */
 using System;
 using System.Collections.Generic;
@@ -49,14 +50,19 @@ namespace Talvevan.StandIn
         public int BlocksProgrammed;
         public byte Status = cSTATUS_IDLE;
         public bool SwitchedToBoot;
+        public int ResetCount;
+        public DeviceModel Model = DeviceModel.Read(new string[0]);
 
         /// <summary>
         /// Parses the DEVICE form of the command line.
         /// </summary>
         public static PlayedDevice Parse(string text)
         {
-            string[] parts = text.Split(':');
+            string[] withModel = text.Split(new[] { '=' }, 2);
+            string[] parts = withModel[0].Split(':');
             PlayedDevice device = new PlayedDevice();
+
+            if (withModel.Length > 1) device.Model = DeviceModel.Read(File.ReadAllLines(withModel[1]));
 
             device.Address = byte.Parse(parts[0]);
             device.HardwareId = byte.Parse(parts[1]);
@@ -124,9 +130,29 @@ namespace Talvevan.StandIn
                     Print(log, "software reset");
                     return null;
 
-                default:
-                    Print(log, string.Format("unknown function code 0x{0:X2}", functionCode));
+                case 0x0E:
+                    ResetCount++;
+                    Print(log, "reset");
+                    return new byte[] { 0x02, 0x0E };
+
+                case 0x0F:
+                    // The new zone keeps the address range, and so the type, of the old one.
+                    int newZone = (adu[2] << 8) | adu[3];
+                    int offset = Address <= 3 ? 0 : Address <= 11 ? 3 : Address <= 15 ? 11 : 15;
+                    Print(log, string.Format("moved to zone {0}, bus address {1}", newZone, newZone + offset));
+                    Address = (byte)(newZone + offset);
                     return null;
+
+                default:
+                    List<byte> payload = Model.Answer(functionCode, new DeviceModel.Reader(adu));
+                    if (payload == null)
+                    {
+                        Print(log, string.Format("unknown function code 0x{0:X2}", functionCode));
+                        return null;
+                    }
+                    if (functionCode == 0x05) Print(log, "value set");
+                    payload.InsertRange(0, new byte[] { 0x02, functionCode });
+                    return payload.ToArray();
             }
         }
 
@@ -134,7 +160,7 @@ namespace Talvevan.StandIn
         {
             List<byte> reply = new List<byte> { 0x02, 0x01, HardwareId, FirmwareId, ReleaseVersion, PrototypeVersion, BuildNumber,
                 (byte)(SerialNumber >> 24), (byte)(SerialNumber >> 16), (byte)(SerialNumber >> 8), (byte)SerialNumber,
-                (byte)(DateCode >> 8), (byte)DateCode, 0x00 };
+                (byte)(DateCode >> 8), (byte)DateCode, Model.Flags };
 
             foreach (string text in new string[] { PartNumber, Name })
             {
