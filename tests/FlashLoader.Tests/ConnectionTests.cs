@@ -98,7 +98,9 @@ namespace FlashLoader.Tests
                 PlayedDevice device = bench.Device(0);
                 bench.StandIn.Devices.Clear();
                 connection.SendFrame(DeviceType.ANY, 1, ObmenexLinkFrameType.RequestExpectingReply, new byte[] { 0x01, 0xEE }, callback);
+                Assert.Equal(1, connection.TotalPendingRequests);
                 Bench.WaitFor(() => { lock (seen) return seen.Count == 4; });
+                Assert.Equal(0, connection.TotalPendingRequests);
 
                 Assert.Equal(new[] { "joined 1", "Success 02-EE-00", "left 1", "Timeout" }, seen);
                 Assert.True(device.SwitchedToBoot);
