@@ -74,12 +74,7 @@ namespace Talvevan.MelreNor.Obmenex.Connection
         /// <summary>
         /// Devices that answered discovery, by bus address.
         /// </summary>
-        private readonly Dictionary<Int32, ObmenexEventArgs> devicesOnBus = new Dictionary<Int32, ObmenexEventArgs>();
-
-        /// <summary>
-        /// The flags byte of each discovered device's identity reply, by bus address.
-        /// </summary>
-        private readonly Dictionary<Int32, byte> deviceFlags = new Dictionary<Int32, byte>();
+        private readonly Dictionary<Int32, DeviceOnBus> devicesOnBus = new Dictionary<Int32, DeviceOnBus>();
         private uint lastTransactionId = 0;
 
         #endregion Private variables
@@ -306,15 +301,13 @@ namespace Talvevan.MelreNor.Obmenex.Connection
             lock (sync)
             {
                 Int32 oldAddress = BusAddress.GetAddress(deviceType, currentZoneNumber);
-                ObmenexEventArgs device;
+                DeviceOnBus device;
 
                 if (devicesOnBus.TryGetValue(oldAddress, out device))
                 {
                     devicesOnBus.Remove(oldAddress);
-                    device.zone = newZoneNumber;
+                    device.joined.zone = newZoneNumber;
                     devicesOnBus[BusAddress.GetAddress(deviceType, newZoneNumber)] = device;
-                    deviceFlags[BusAddress.GetAddress(deviceType, newZoneNumber)] = deviceFlags[oldAddress];
-                    deviceFlags.Remove(oldAddress);
                 }
             }
         }
@@ -331,7 +324,7 @@ namespace Talvevan.MelreNor.Obmenex.Connection
         private void PacketReceived(DeviceType deviceType, Int32 sourceZone, ObmenexLinkFrameType frameType, Int32 packetLength, byte[] packet, uint transactionId)
         {
             PendingRequest request;
-            ObmenexEventArgs leftBus = null;
+            DeviceOnBus leftBus = null;
 
             lock (sync)
             {
@@ -341,13 +334,10 @@ namespace Talvevan.MelreNor.Obmenex.Connection
 
                 Int32 address = BusAddress.GetAddress(request.deviceType, request.zone);
                 if (frameType != ObmenexLinkFrameType.Reply && devicesOnBus.TryGetValue(address, out leftBus))
-                {
                     devicesOnBus.Remove(address);
-                    deviceFlags.Remove(address);
-                }
             }
 
-            if (leftBus != null && DeviceLeftBus != null) DeviceLeftBus(this, leftBus);
+            if (leftBus != null && DeviceLeftBus != null) DeviceLeftBus(this, leftBus.joined);
 
             if (frameType == ObmenexLinkFrameType.Reply)
                 request.callback(packet, new CallbackStatusInfo(CallbackStatus.Success));
@@ -380,11 +370,7 @@ namespace Talvevan.MelreNor.Obmenex.Connection
             e.partNumber = ReadText(adu, ref index);
             e.name = ReadText(adu, ref index);
 
-            lock (sync)
-            {
-                devicesOnBus[BusAddress.GetAddress(deviceType, zone)] = e;
-                deviceFlags[BusAddress.GetAddress(deviceType, zone)] = adu[13];
-            }
+            lock (sync) devicesOnBus[BusAddress.GetAddress(deviceType, zone)] = new DeviceOnBus(e, adu[13]);
 
             if (DeviceJoinedBus != null) DeviceJoinedBus(this, e);
         }
@@ -411,10 +397,10 @@ namespace Talvevan.MelreNor.Obmenex.Connection
 
         private bool HasFlag(DeviceType deviceType, Int32 zone, byte flag)
         {
-            byte flags;
+            DeviceOnBus device;
 
             lock (sync)
-                return deviceFlags.TryGetValue(BusAddress.GetAddress(deviceType, zone), out flags) && (flags & flag) != 0;
+                return devicesOnBus.TryGetValue(BusAddress.GetAddress(deviceType, zone), out device) && (device.flags & flag) != 0;
         }
 
         /// <summary>
@@ -431,6 +417,22 @@ namespace Talvevan.MelreNor.Obmenex.Connection
         }
 
         #endregion Private methods
+
+        /// <summary>
+        /// A discovered device: what DeviceJoinedBus carried, and the flags byte of its identity
+        /// reply.
+        /// </summary>
+        private class DeviceOnBus
+        {
+            internal readonly ObmenexEventArgs joined;
+            internal readonly byte flags;
+
+            internal DeviceOnBus(ObmenexEventArgs joined, byte flags)
+            {
+                this.joined = joined;
+                this.flags = flags;
+            }
+        }
 
         private class PendingRequest
         {

@@ -118,8 +118,7 @@ namespace Talvevan.StandIn
                     break;
 
                 case 0x03:
-                    int instancesOf = request.Id();
-                    reply.Ids(memberIds.Where(m => m[0] == instancesOf).Select(m => m[1]).Distinct().OrderBy(i => i));
+                    reply.Ids(IdsInClass(request.Id(), 1));
                     break;
 
                 case 0x04:
@@ -133,8 +132,7 @@ namespace Talvevan.StandIn
                     break;
 
                 case 0x06:
-                    int membersOf = request.Id();
-                    reply.Ids(memberIds.Where(m => m[0] == membersOf).Select(m => m[2]).Distinct().OrderBy(i => i));
+                    reply.Ids(IdsInClass(request.Id(), 2));
                     break;
 
                 case 0x07:
@@ -182,6 +180,14 @@ namespace Talvevan.StandIn
             }
 
             return reply.Bytes;
+        }
+
+        /// <summary>
+        /// The distinct instances (part 1) or member ids (part 2) of a class's members.
+        /// </summary>
+        private IEnumerable<int> IdsInClass(int classId, int part)
+        {
+            return memberIds.Where(m => m[0] == classId).Select(m => m[part]).Distinct().OrderBy(i => i);
         }
 
         private List<string> UiEntries(string prefix)
