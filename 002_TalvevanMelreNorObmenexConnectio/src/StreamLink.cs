@@ -39,8 +39,9 @@ namespace Talvevan.MelreNor.Obmenex.Connection
         private ReceivedPacket responseHandlerMethod;
         private Stream stream;
         private IDisposable streamOwner;
+        private Thread readThread;
         private bool portOpen = false;
-        private bool closed = false;
+        private volatile bool closed = false;
         private TimeSpan typicalRequestTime = TimeSpan.Zero;
 
         #endregion Private variables
@@ -62,7 +63,7 @@ namespace Talvevan.MelreNor.Obmenex.Connection
             streamOwner = owner;
             portOpen = true;
 
-            Thread readThread = new Thread(new ThreadStart(ReadThread));
+            readThread = new Thread(new ThreadStart(ReadThread));
             readThread.Name = busInterfaceType + " read thread";
             readThread.IsBackground = true;
             readThread.Start();
@@ -157,8 +158,9 @@ namespace Talvevan.MelreNor.Obmenex.Connection
         }
 
         /// <summary>
-        /// Drops what is queued or in flight, unreported, and closes the stream. A second call
-        /// returns at once.
+        /// Drops what is queued or in flight, unreported, and closes the stream. A stream whose
+        /// reads time out is closed after its read thread has ended, so that no read of this link
+        /// reaches a port opened again under the same handle. A second call returns at once.
         /// </summary>
         public void Close(bool flush)
         {
@@ -173,6 +175,7 @@ namespace Talvevan.MelreNor.Obmenex.Connection
                 responseQueue.CompleteAdding();
             }
 
+            if (readThread != null && stream.ReadTimeout != Timeout.Infinite) readThread.Join();
             if (streamOwner != null) streamOwner.Dispose();
         }
 
@@ -217,8 +220,9 @@ namespace Talvevan.MelreNor.Obmenex.Connection
         }
 
         /// <summary>
-        /// Reads frames until the stream ends. A reply answers the request in flight for its
-        /// source address and is dropped when there is none; other frames go up with id 0.
+        /// Reads frames until the stream ends, or a read times out on a closed link. A reply
+        /// answers the request in flight for its source address and is dropped when there is
+        /// none; other frames go up with id 0.
         /// </summary>
         private void ReadThread()
         {
@@ -277,7 +281,17 @@ namespace Talvevan.MelreNor.Obmenex.Connection
 
             for (Int32 read = 0; read < count; )
             {
-                Int32 n = stream.Read(buffer, read, count - read);
+                Int32 n;
+
+                try
+                {
+                    n = stream.Read(buffer, read, count - read);
+                }
+                catch (TimeoutException) when (!closed)
+                {
+                    continue;
+                }
+
                 if (n <= 0) throw new EndOfStreamException();
                 read += n;
             }

@@ -14,11 +14,17 @@ namespace Talvevan.MelreNor.Obmenex.Connection
         private const Int32 cBAUD_RATE = 115200;
 
         /// <summary>
+        /// How long one read waits, so that the read thread sees a closed link.
+        /// </summary>
+        private const Int32 cREAD_TIMEOUT_MS = 100;
+
+        /// <summary>
         /// Opens the port at once; when it cannot be opened the link stays closed.
         /// </summary>
         public Usb(string location) : base(InterfaceType.Usb, location)
         {
             SerialPort port = new SerialPort(location, cBAUD_RATE);
+            port.ReadTimeout = cREAD_TIMEOUT_MS;
 
             if (TryOpen(port)) Start(port.BaseStream, port);
         }

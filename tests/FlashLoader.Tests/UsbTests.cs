@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -20,7 +21,7 @@ namespace FlashLoader.Tests
 
         public UsbTests()
         {
-            ProcessStartInfo start = new ProcessStartInfo("socat", "pty,link=" + port + ",raw,echo=0 tcp:" + bench.Location);
+            ProcessStartInfo start = new ProcessStartInfo("socat", "pty,link=" + port + ",raw,echo=0,ignoreeof tcp:" + bench.Location);
             start.UseShellExecute = false;
             socat = Process.Start(start);
             Bench.WaitFor(() => File.Exists(port));
@@ -44,6 +45,24 @@ namespace FlashLoader.Tests
 
             Assert.Equal("Analog", bench.Joined.Single().name);
             Assert.Equal(InterfaceType.Usb, bench.Joined.Single().busInterfaceType);
+        }
+
+        [Fact]
+        public void UsbConnectionClosedAndOpenedAgainOnTheSamePortDiscoversTheDeviceAgain()
+        {
+            for (int opened = 0; opened < 2; opened++)
+            {
+                IObmenexData connection = ObmenexFactory.GetObmenexConnection(InterfaceType.Usb, port);
+                List<ObmenexEventArgs> joined = new List<ObmenexEventArgs>();
+                connection.DeviceJoinedBus += (o, e) => { lock (joined) joined.Add(e); };
+                // A collection interrupts every thread, as one during an update does; a read
+                // thread left over from the first connection would then read this port.
+                GC.Collect();
+
+                connection.DiscoverDevices(DeviceType.ANY, 1, 1);
+                Bench.WaitFor(() => { lock (joined) return joined.Count == 1; });
+                connection.Close();
+            }
         }
 
         [Fact]

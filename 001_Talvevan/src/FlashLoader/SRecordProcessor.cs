@@ -181,6 +181,15 @@ namespace Talvevan.FlashLoader
         }
 
         /// <summary>
+        /// Closes the connection DiscoverNetwork made, if there is one.
+        /// </summary>
+        public void Close()
+        {
+            if (Connection != null)
+                Connection.Close();
+        }
+
+        /// <summary>
         /// Body of the S-record update. It loads and parses the whole file, shows its device
         /// information and refuses a file whose hardware ID differs from the target's, all before
         /// touching the device. Any exception from loading, the check or programming ends here and

@@ -103,6 +103,7 @@ namespace Talvevan.MELRENOR.Obmenex.FlashLoader
                 return;
             }
 
+            CloseProcessor();
             Processor = new SRecordProcessor();
             Processor.Location = (ObmenexLocation)LocationBox.SelectedItem;
             Processor.DeviceJoinedBus += new SRecordProcessor.DeviceJoinedBusEventHandler(Processor_DeviceJoinedBus);
@@ -146,12 +147,11 @@ namespace Talvevan.MELRENOR.Obmenex.FlashLoader
         }
 
         /// <summary>
-        /// Ends an update that is still running before the window goes.
+        /// Ends an update that is still running and closes the connection before the window goes.
         /// </summary>
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
-            if (Processor != null)
-                Processor.Terminate();
+            CloseProcessor();
 
             base.OnFormClosing(e);
         }
@@ -210,6 +210,19 @@ namespace Talvevan.MELRENOR.Obmenex.FlashLoader
         #endregion
 
         #region Auxiliary Methods
+
+        /// <summary>
+        /// Ends the current processor's update and closes its connection, so that the next one can
+        /// open the port.
+        /// </summary>
+        private void CloseProcessor()
+        {
+            if (Processor != null)
+            {
+                Processor.Terminate();
+                Processor.Close();
+            }
+        }
 
         /// <summary>
         /// Runs a SRecordProcessor call; what it throws goes into the log.
