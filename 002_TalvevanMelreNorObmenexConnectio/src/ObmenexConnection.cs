@@ -170,7 +170,7 @@ namespace Talvevan.MelreNor.Obmenex.Connection
         #region Device object model
 
         // Each query is one request; its callback gets the decoded answer with Success, or null
-        // (false, 0) with Timeout.
+        // (0 for a class name) with Timeout.
 
         public void GetDeviceClasses(DeviceType deviceType, Int32 zone, DeviceClassesResponse deviceClassesResponseCallback)
         {

@@ -222,7 +222,7 @@ namespace Talvevan.MelreNor.Obmenex.Connection
         /// <summary>
         /// Reads frames until the stream ends, or a read times out on a closed link. A reply
         /// answers the request in flight for its source address and is dropped when there is
-        /// none; other frames go up with id 0.
+        /// none; other frames are dropped.
         /// </summary>
         private void ReadThread()
         {
@@ -234,36 +234,21 @@ namespace Talvevan.MelreNor.Obmenex.Connection
                     byte sourceAddress = header[0];
                     byte[] adu = ReadExactly((header[1] << 8) | header[2]);
 
-                    if (adu.Length < 2) continue;
-
-                    ObmenexLinkFrameType frameType;
-                    switch (adu[0])
-                    {
-                        case 1: frameType = ObmenexLinkFrameType.RequestExpectingReply; break;
-                        case 2: frameType = ObmenexLinkFrameType.Reply; break;
-                        case 3: frameType = ObmenexLinkFrameType.Broadcast; break;
-                        default: continue;
-                    }
-
-                    uint packetId = 0;
+                    // Frame type 2 is a reply.
+                    if (adu.Length < 2 || adu[0] != 2) continue;
 
                     lock (sync)
                     {
-                        if (frameType == ObmenexLinkFrameType.Reply)
-                        {
-                            SendPacketInfo sent;
-                            if (!inFlight.TryGetValue(sourceAddress, out sent)) continue;
+                        SendPacketInfo sent;
+                        if (!inFlight.TryGetValue(sourceAddress, out sent)) continue;
 
-                            inFlight.Remove(sourceAddress);
-                            packetId = sent.packetId;
+                        inFlight.Remove(sourceAddress);
 
-                            // Weighted 10 to 1 toward the old value, as Serial does.
-                            typicalRequestTime = new TimeSpan((DateTime.Now.Subtract(sent.sentTime).Ticks + typicalRequestTime.Ticks * 10) / 11);
+                        // Weighted 10 to 1 toward the old value, as Serial does.
+                        typicalRequestTime = new TimeSpan((DateTime.Now.Subtract(sent.sentTime).Ticks + typicalRequestTime.Ticks * 10) / 11);
 
-                            SendWaitingPackets();
-                        }
-
-                        Deliver(sourceAddress, frameType, adu, packetId);
+                        SendWaitingPackets();
+                        Deliver(sourceAddress, ObmenexLinkFrameType.Reply, adu, sent.packetId);
                     }
                 }
             }

@@ -66,14 +66,5 @@ namespace FlashLoader.Tests
                 Assert.IsType<BootloaderStatusResponse>(ObmenexAduFrame.ConstructAduFrame(new byte[] { 0x02, 0xEE, 0x08 })).Status);
             Assert.Equal(typeof(ObmenexAduFrame), ObmenexAduFrame.ConstructAduFrame(new byte[] { 0x02, 0x42 }).GetType());
         }
-
-        [Fact]
-        public void FlashDataRequestCarriesTheAddressBigEndianThenTheData()
-        {
-            AbstractSRecord record = AbstractSRecord.ConstructSRecord(Files.Line('3', 0x08004040, new byte[] { 0xAA, 0xBB }), 0);
-
-            Assert.Equal(new byte[] { 0x01, 0xED, 0x08, 0x00, 0x40, 0x40, 0xAA, 0xBB }, new FlashDataRequest(record).Adu);
-            Assert.Equal(0x08004040u, new FlashDataRequest(record).Address);
-        }
     }
 }

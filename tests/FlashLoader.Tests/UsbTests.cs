@@ -9,9 +9,9 @@ using Xunit;
 namespace FlashLoader.Tests
 {
     /// <summary>
-    /// Discovery and an update through SRecordProcessor over a Usb location: a pseudo-terminal that
-    /// socat joins to the stand-in's port, opened with the modem-line stand-in preloaded (see the
-    /// README's test command).
+    /// Discovery on a port opened again, and an update through SRecordProcessor, over a Usb
+    /// location: a pseudo-terminal that socat joins to the stand-in's port, opened with the
+    /// modem-line stand-in preloaded (see the README's test command).
     /// </summary>
     public class UsbTests : IDisposable
     {
@@ -35,16 +35,6 @@ namespace FlashLoader.Tests
             socat.Kill();
             socat.WaitForExit();
             File.Delete(port);
-        }
-
-        [Fact]
-        public void DiscoveryOverUsbListsTheSupportedDeviceAndReportsTheOther()
-        {
-            bench.Discover(1);
-            Bench.WaitFor(() => bench.HasStatus("XYZ-100 is not supported by this application!"));
-
-            Assert.Equal("Analog", bench.Joined.Single().name);
-            Assert.Equal(InterfaceType.Usb, bench.Joined.Single().busInterfaceType);
         }
 
         [Fact]

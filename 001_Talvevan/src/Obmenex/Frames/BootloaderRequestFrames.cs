@@ -43,7 +43,7 @@ namespace Talvevan.Obmenex.Frames
         /// </summary>
         public SoftwareResetRequest() : base(SoftwareResetRequest.Adu)
         {
-            // This is the only request in this file built with the not-expecting-reply frame type.
+            // It is built with the not-expecting-reply frame type, as SwitchToBootRequest is.
             // Its six header bytes come from the static Adu array passed to the base constructor,
             // so every instance starts from that same array.
             this.LduFrameType = ObmenexLduFrame.eLduFrameType.eLDU_FRAME_TYPE_DATA_NOT_EXPECTING_REPLY;
