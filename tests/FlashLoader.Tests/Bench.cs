@@ -90,6 +90,7 @@ namespace FlashLoader.Tests
         public void Dispose()
         {
             Processor.Terminate();
+            Processor.Close();
             StandIn.Stop();
         }
     }

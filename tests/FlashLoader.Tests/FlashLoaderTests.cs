@@ -25,6 +25,18 @@ namespace FlashLoader.Tests
         }
 
         [Fact]
+        public void DiscoveryWhereNothingListensReportsThatTheConnectionFailedToOpen()
+        {
+            using (Bench bench = new Bench())
+            {
+                bench.StandIn.Stop();
+                bench.Processor.DiscoverNetwork();
+
+                Assert.True(bench.HasStatus("Failed to open connection."));
+            }
+        }
+
+        [Fact]
         public void SRecordUpdateProgramsEveryDataRecordAtItsAddress()
         {
             using (Bench bench = new Bench("16:146:MVP-AIN4-427:Analog"))

@@ -453,7 +453,12 @@ namespace Talvevan.FlashLoader
                 // Emptied only when a new connection is made, so indexes from the current
                 // discovery stay valid while the connection lives.
                 DeviceList.Clear();
-                Connection = (ObmenexConnection)ObmenexFactory.GetObmenexConnection(Location);
+                Connection = ObmenexFactory.GetObmenexConnection(Location) as ObmenexConnection;
+                if (Connection == null)
+                {
+                    CallbackWriteLine("Failed to open connection.");
+                    return;
+                }
                 Connection.DeviceJoinedBus += new ObmenexEventHandler(Connection_DeviceJoinedBus);
 
                 // USB and Ethernet make one DiscoverDevices call for any type with
