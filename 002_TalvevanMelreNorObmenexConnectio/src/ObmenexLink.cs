@@ -74,6 +74,14 @@ namespace Talvevan.MelreNor.Obmenex.Connection
 
             return isEqual;
         }
+
+        /// <summary>
+        /// Built from interface and location, as Equals is, so equal locations hash alike.
+        /// </summary>
+        public override int GetHashCode()
+        {
+            return Interface.GetHashCode() ^ (Location == null ? 0 : Location.GetHashCode());
+        }
         #endregion
 
         #region Converters

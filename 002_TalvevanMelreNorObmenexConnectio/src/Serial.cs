@@ -42,6 +42,7 @@ namespace Talvevan.MelreNor.Obmenex.Connection
             processResponseThread   = new Thread(new ThreadStart(ProcessResponseThread));
             processResponseThread.Name = "processResponseThread";
             processResponseThread.IsBackground = true;
+            processResponseThreadRunning = true;
             processResponseThread.Start();
 
             Int32 intRetCode;
@@ -61,6 +62,8 @@ namespace Talvevan.MelreNor.Obmenex.Connection
             if (intRetCode != 0)        // Failure
             {
                 portOpen = false;
+                // Close returns at once on a closed port, so the response thread is stopped here.
+                processResponseThreadRunning = false;
             }
             else                        // Success
             {
@@ -177,8 +180,6 @@ namespace Talvevan.MelreNor.Obmenex.Connection
 
             #endregion Private Variables
 
-            processResponseThreadRunning = true;
-
             while (processResponseThreadRunning)
             {
                 // The 50 ms timeout lets the loop see processResponseThreadRunning cleared even
@@ -240,12 +241,6 @@ namespace Talvevan.MelreNor.Obmenex.Connection
 
             SendPacketInfo sendPacketInfo = new SendPacketInfo();
 
-            Int32 intMarshalStructSize;
-            // Marshal.SizeOf of a byte is 1, so this equals packet.Length bytes.
-            intMarshalStructSize = Marshal.SizeOf(packet[0]) * packet.Length;
-            sendPacketInfo.aduFrame = Marshal.AllocHGlobal(intMarshalStructSize);
-            Marshal.Copy(packet, 0, sendPacketInfo.aduFrame, intMarshalStructSize);
-
             if (frameType == ObmenexLinkFrameType.Broadcast)
             {
                 // Broadcasts always go to 0xFF, whatever deviceType and zone are.
@@ -276,6 +271,15 @@ namespace Talvevan.MelreNor.Obmenex.Connection
 
             // Close keeps queued frames whose function code is 0x04 and discards the rest.
             sendPacketInfo.functionCode = packet[1];
+
+            // Copied only after the address and function code are read, so a packet that makes
+            // either throw leaves no unmanaged buffer behind.
+            Int32 intMarshalStructSize;
+            // Marshal.SizeOf of a byte is 1, so this equals packet.Length bytes.
+            intMarshalStructSize = Marshal.SizeOf(packet[0]) * packet.Length;
+            sendPacketInfo.aduFrame = Marshal.AllocHGlobal(intMarshalStructSize);
+            Marshal.Copy(packet, 0, sendPacketInfo.aduFrame, intMarshalStructSize);
+
             bool locked = false;
 
             try
@@ -466,7 +470,12 @@ namespace Talvevan.MelreNor.Obmenex.Connection
             {
                 // This branch handles an error or a frame of one byte or less. The copy of the
                 // sent frame is reported as a ReplyTimeout so the upper layer can tell which
-                // request failed. It relies on PacketLastSent being set.
+                // request failed. With nothing in flight the frame is dropped.
+                if (PacketLastSent == null)
+                {
+                    delaySendingNextPacket = false;
+                    return;
+                }
                 receivePacketInfo.frameType = ObmenexLinkFrameType.ReplyTimeout;
                 size = PacketLastSent.aduFrameSize;
                 packetByteArray = new byte[size];

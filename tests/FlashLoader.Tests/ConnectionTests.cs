@@ -45,6 +45,7 @@ namespace FlashLoader.Tests
             Assert.Contains(ObmenexFactory.AvailableInterfaces(), i => i.Interface == InterfaceType.Enet && i.Description == "Ethernet");
             ObmenexLocation configured = ObmenexFactory.AvailableLocations(InterfaceType.Enet).Single();
             Assert.Equal(new ObmenexLocation(InterfaceType.Enet, "127.0.0.1:5020", ""), configured);
+            Assert.Single(new HashSet<ObmenexLocation> { configured, new ObmenexLocation(InterfaceType.Enet, "127.0.0.1:5020", "") });
             Assert.Empty(ObmenexFactory.AvailableLocations(InterfaceType.Unconnected));
         }
 
