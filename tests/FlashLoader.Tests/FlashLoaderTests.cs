@@ -58,6 +58,15 @@ namespace FlashLoader.Tests
                 Assert.True(bench.HasStatus("Port closed."));
                 Assert.Equal(9u, bench.RecordsLoaded);
                 Assert.Equal(9, bench.RecordsSent);
+
+                // A next file without device information is not checked against this one's.
+                string noInformation = Files.SRecordFile(146, 0x08004000, 2);
+                System.IO.File.WriteAllLines(noInformation, System.IO.File.ReadAllLines(noInformation).Where((line, i) => i != 1));
+                bench.Finished.Reset();
+                bench.Update(noInformation);
+
+                Assert.NotNull(bench.Failure);
+                Assert.Single(bench.Status, "Erasing application image ...");
             }
         }
 

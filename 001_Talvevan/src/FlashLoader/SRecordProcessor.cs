@@ -204,6 +204,8 @@ namespace Talvevan.FlashLoader
 
                 // Reset any record count or checksum
                 SRecord.AbstractSRecord.ResetCount();
+                // The previous file's device information must not stand in for this file's.
+                DeviceInformation = null;
                 // Head and Tail come back as the first and last records of the file; for an empty
                 // file Head stays null and this load sets no DeviceInformation.
                 LoadRecords(ref Head, ref Tail);
@@ -339,50 +341,61 @@ namespace Talvevan.FlashLoader
             // little-endian as BinaryReader reads them. A file shorter than the fixed 13 bytes
             // throws EndOfStreamException.
             BinaryReader BinaryReader = new BinaryReader(File.OpenRead(this.FileName));
-            byte[] ReadBytes;
 
-            ushort ApplicationImageChecksum = BinaryReader.ReadUInt16();    // 2 bytes
-            uint EndAddress = BinaryReader.ReadUInt32();                    // 4 bytes
-            HardwareId = BinaryReader.ReadByte();                             // 1 byte
-            byte ReleaseVersion = BinaryReader.ReadByte();                  // 1 byte
-            byte PrototypeVersion = BinaryReader.ReadByte();                // 1 byte
-            byte BuildVersion = BinaryReader.ReadByte();                    // 1 byte
-            byte BranchVersion = BinaryReader.ReadByte();                   // 1 byte
-            byte SoftwareId = BinaryReader.ReadByte();                      // 1 byte
-            byte ModelNumberLength = BinaryReader.ReadByte();               // 1 byte
-            byte[] ModelNumberBytes = BinaryReader.ReadBytes(ModelNumberLength);
-            // Trailing NUL characters are cut so a padded model field prints without them.
-            string ModelNumber = System.Text.Encoding.UTF8.GetString(ModelNumberBytes).TrimEnd('\0');
-            
-            // Display file information
-            CallbackWriteLine("File Information:");
-            CallbackWriteLine(string.Format("  Size: {0} bytes", BinaryReader.BaseStream.Length));
-            CallbackWriteLine(string.Format("  Default Model Number: {0}", ModelNumber));
-            CallbackWriteLine(string.Format("  Firmware Revision: {0}.{1}.{2}.{3}", ReleaseVersion, PrototypeVersion.ToString("00"), BuildVersion.ToString("00"), BranchVersion.ToString("00")));
-            CallbackWriteLine(string.Format("  Application Image Checksum: 0x{0}", ApplicationImageChecksum.ToString("X4")));
-            CallbackWriteLine(string.Format("  Application End Address: 0x{0}", EndAddress.ToString("X8")));
-            CallbackWriteLine(string.Format("  Hardware ID: {0} (0x{1})", HardwareId, HardwareId.ToString("X2")));
-            CallbackWriteLine(string.Format("  Software ID: {0}{1}", SoftwareId, Environment.NewLine));
-
-            // Rewinding means the header is sent as the start of the first block, not skipped.
-            BinaryReader.BaseStream.Position = 0;
-
-            // Read the entire file
-            ListOfBinaryRecords = new List<byte[]>();
-            // ReadBytes returns fewer bytes at the end of the stream, so the last block may be
-            // short: a 300-byte file gives blocks of 128, 128 and 44 bytes.
-            while (BinaryReader.BaseStream.Position < BinaryReader.BaseStream.Length)
+            try
             {
-                ReadBytes = BinaryReader.ReadBytes(cBLOCK_SIZE_BYTES);
+                byte[] ReadBytes;
 
-                ListOfBinaryRecords.Add(ReadBytes);
+                ushort ApplicationImageChecksum = BinaryReader.ReadUInt16();    // 2 bytes
+                uint EndAddress = BinaryReader.ReadUInt32();                    // 4 bytes
+                HardwareId = BinaryReader.ReadByte();                             // 1 byte
+                byte ReleaseVersion = BinaryReader.ReadByte();                  // 1 byte
+                byte PrototypeVersion = BinaryReader.ReadByte();                // 1 byte
+                byte BuildVersion = BinaryReader.ReadByte();                    // 1 byte
+                byte BranchVersion = BinaryReader.ReadByte();                   // 1 byte
+                byte SoftwareId = BinaryReader.ReadByte();                      // 1 byte
+                byte ModelNumberLength = BinaryReader.ReadByte();               // 1 byte
+                byte[] ModelNumberBytes = BinaryReader.ReadBytes(ModelNumberLength);
+                // Trailing NUL characters are cut so a padded model field prints without them.
+                string ModelNumber = System.Text.Encoding.UTF8.GetString(ModelNumberBytes).TrimEnd('\0');
+            
+                // Display file information
+                CallbackWriteLine("File Information:");
+                CallbackWriteLine(string.Format("  Size: {0} bytes", BinaryReader.BaseStream.Length));
+                CallbackWriteLine(string.Format("  Default Model Number: {0}", ModelNumber));
+                CallbackWriteLine(string.Format("  Firmware Revision: {0}.{1}.{2}.{3}", ReleaseVersion, PrototypeVersion.ToString("00"), BuildVersion.ToString("00"), BranchVersion.ToString("00")));
+                CallbackWriteLine(string.Format("  Application Image Checksum: 0x{0}", ApplicationImageChecksum.ToString("X4")));
+                CallbackWriteLine(string.Format("  Application End Address: 0x{0}", EndAddress.ToString("X8")));
+                CallbackWriteLine(string.Format("  Hardware ID: {0} (0x{1})", HardwareId, HardwareId.ToString("X2")));
+                CallbackWriteLine(string.Format("  Software ID: {0}{1}", SoftwareId, Environment.NewLine));
+
+                // Rewinding means the header is sent as the start of the first block, not skipped.
+                BinaryReader.BaseStream.Position = 0;
+
+                // Read the entire file
+                ListOfBinaryRecords = new List<byte[]>();
+                // ReadBytes returns fewer bytes at the end of the stream, so the last block may be
+                // short: a 300-byte file gives blocks of 128, 128 and 44 bytes.
+                while (BinaryReader.BaseStream.Position < BinaryReader.BaseStream.Length)
+                {
+                    ReadBytes = BinaryReader.ReadBytes(cBLOCK_SIZE_BYTES);
+
+                    ListOfBinaryRecords.Add(ReadBytes);
+                }
+                // This is to update the file upload status
+                if (LoadComplete != null)
+                    LoadComplete(this, new LoadCompleteEventArgs((uint)ListOfBinaryRecords.Count, (uint)ListOfBinaryRecords.Count));
+
+                // Close the file
+                BinaryReader.Close();
             }
-            // This is to update the file upload status
-            if (LoadComplete != null)
-                LoadComplete(this, new LoadCompleteEventArgs((uint)ListOfBinaryRecords.Count, (uint)ListOfBinaryRecords.Count));
-
-            // Close the file
-            BinaryReader.Close();
+            catch (Exception Ex)
+            {
+                // Closing here as well as on success keeps the file from staying open when a
+                // read fails.
+                BinaryReader.Close();
+                throw Ex;
+            }
         }
 
         /// <summary>
@@ -442,13 +455,13 @@ namespace Talvevan.FlashLoader
         }
 
         /// <summary>
-        /// Creates the connection only when none exists, so repeated calls reuse it without
-        /// discovering again; devices arrive later through Connection_DeviceJoinedBus, not through
-        /// a return value. Location must be set before the first call.
+        /// Creates the connection only when none is open, so repeated calls reuse an open one
+        /// without discovering again; devices arrive later through Connection_DeviceJoinedBus, not
+        /// through a return value. Location must be set before the first call.
         /// </summary>
         public void DiscoverNetwork()
         {
-            if (Connection == null)
+            if (Connection == null || !Connection.IsOpen())
             {
                 // Emptied only when a new connection is made, so indexes from the current
                 // discovery stay valid while the connection lives.
