@@ -39,8 +39,7 @@ namespace Talvevan.FlashLoader
         /// </summary>
         private const int cWAIT_FOR_RESPONSE_TIMEOUT_MS = 5000;
         /// <summary>
-        /// Size of each block cut from a .bin file; BinaryTask advances the address by the same
-        /// amount as a literal 128, so the two must change together.
+        /// Size of each block cut from a .bin file, and the step BinaryTask advances the address by.
         /// </summary>
         private const int cBLOCK_SIZE_BYTES = 128;
 
@@ -203,7 +202,7 @@ namespace Talvevan.FlashLoader
                 AbstractSRecord Tail = null;
 
                 // Reset any record count or checksum
-                SRecord.AbstractSRecord.ResetCount();
+                AbstractSRecord.ResetCount();
                 // The previous file's device information must not stand in for this file's.
                 DeviceInformation = null;
                 // Head and Tail come back as the first and last records of the file; for an empty
@@ -266,7 +265,7 @@ namespace Talvevan.FlashLoader
                 {
                     CallbackWriteLine("Erasing application image ...");
                     EraseApplication();
-                    WaitForBootloader(Talvevan.Obmenex.Frames.BootloaderStatusResponse.eBootloaderStatus.eBOOTLOADER_STATUS_ERASING_COMPLETE);
+                    WaitForBootloader(BootloaderStatusResponse.eBootloaderStatus.eBOOTLOADER_STATUS_ERASING_COMPLETE);
                     CallbackWriteLine("Erase complete." + Environment.NewLine);
 
                     // Load the file onto the device
@@ -285,7 +284,7 @@ namespace Talvevan.FlashLoader
                         // Returns only once the device acknowledges this address, so blocks go out
                         // strictly in order, one at a time.
                         SendRecord(Address, ReadBytes);
-                        Address += 128;
+                        Address += cBLOCK_SIZE_BYTES;
                     }
                     CallbackWriteLine("Load complete.");
                     // Elapsed time is the tick difference, printed in TimeSpan's default format.
@@ -296,7 +295,7 @@ namespace Talvevan.FlashLoader
                     // This request only starts the check; the following poll waits until the
                     // bootloader reports success, or throws on a failure status.
                     VerifyApplication();
-                    WaitForBootloader(Talvevan.Obmenex.Frames.BootloaderStatusResponse.eBootloaderStatus.eBOOTLOADER_STATUS_COMPLETED_OK);
+                    WaitForBootloader(BootloaderStatusResponse.eBootloaderStatus.eBOOTLOADER_STATUS_COMPLETED_OK);
                     CallbackWriteLine("Verify complete." + Environment.NewLine);
 
                     // Forces the device to bootload after exiting bootloader
@@ -357,7 +356,7 @@ namespace Talvevan.FlashLoader
                 byte ModelNumberLength = BinaryReader.ReadByte();               // 1 byte
                 byte[] ModelNumberBytes = BinaryReader.ReadBytes(ModelNumberLength);
                 // Trailing NUL characters are cut so a padded model field prints without them.
-                string ModelNumber = System.Text.Encoding.UTF8.GetString(ModelNumberBytes).TrimEnd('\0');
+                string ModelNumber = Encoding.UTF8.GetString(ModelNumberBytes).TrimEnd('\0');
             
                 // Display file information
                 CallbackWriteLine("File Information:");
@@ -514,7 +513,7 @@ namespace Talvevan.FlashLoader
             {
                 CallbackWriteLine("Erasing application image ...");
                 EraseApplication();
-                WaitForBootloader(Talvevan.Obmenex.Frames.BootloaderStatusResponse.eBootloaderStatus.eBOOTLOADER_STATUS_ERASING_COMPLETE);
+                WaitForBootloader(BootloaderStatusResponse.eBootloaderStatus.eBOOTLOADER_STATUS_ERASING_COMPLETE);
                 CallbackWriteLine("Erase complete." + Environment.NewLine);
 
                 // Load the file onto the device
@@ -542,7 +541,7 @@ namespace Talvevan.FlashLoader
                 // Verify the file by requesting an application image checksum from the device
                 CallbackWriteLine("Verifying application image ...");
                 VerifyApplication();
-                WaitForBootloader(Talvevan.Obmenex.Frames.BootloaderStatusResponse.eBootloaderStatus.eBOOTLOADER_STATUS_COMPLETED_OK);
+                WaitForBootloader(BootloaderStatusResponse.eBootloaderStatus.eBOOTLOADER_STATUS_COMPLETED_OK);
                 CallbackWriteLine("Verify complete." + Environment.NewLine);
 
                 // Forces the device to bootload after exiting bootloader
@@ -791,7 +790,7 @@ namespace Talvevan.FlashLoader
             }
 
             // Send the frame
-            this.Connection.SendFrame(this.TargetDevice.deviceType, (byte)this.TargetDevice.zone,
+            this.Connection.SendFrame(this.TargetDevice.deviceType, this.TargetDevice.zone,
                 LinkFrameType, Request.Adu, this.GenericResponse);
 
             // Wait for the response from the embedded side
