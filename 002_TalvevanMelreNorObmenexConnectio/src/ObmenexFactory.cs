@@ -73,10 +73,9 @@ namespace Talvevan.MelreNor.Obmenex.Connection
                     // passing CanOpenPort for the same port.
                     lock (lockVariable)
                     {
-                        string url = location;
-                        if (Enet.CanOpenPort( url ))
+                        if (Enet.CanOpenPort( location ))
                         {
-                            wLink = new Enet( url );
+                            wLink = new Enet( location );
                             if (wLink.IsOpen)
                             {
                                 wData = new ObmenexConnection( wLink );

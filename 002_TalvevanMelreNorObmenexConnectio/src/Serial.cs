@@ -349,9 +349,7 @@ namespace Talvevan.MelreNor.Obmenex.Connection
                             // Running average weighted 10 to 1 toward the old value, taken every
                             // 11 packets. Example: old value 20 ms and 11 packets in 110 ms give a
                             // 10 ms sample, so (10 + 200) / 11 = 19.09 ms.
-                            TimeSpan t = new TimeSpan((elapsedTime.Ticks / packetCounter + (typicalRequestTime.Ticks) * 10) / 11);
-
-                            typicalRequestTime = t;
+                            typicalRequestTime = new TimeSpan((elapsedTime.Ticks / packetCounter + (typicalRequestTime.Ticks) * 10) / 11);
 
                             lastRequestTime = DateTime.Now;
                             packetCounter = 0;
@@ -366,9 +364,7 @@ namespace Talvevan.MelreNor.Obmenex.Connection
                             // When the queue runs dry, the partial batch is weighted 20 to 1
                             // instead. Example: old value 20 ms and 3 packets in 30 ms give (10 +
                             // 400) / 21 = 19.52 ms.
-                            TimeSpan t = new TimeSpan((elapsedTime.Ticks / packetCounter + (typicalRequestTime.Ticks) * 20) / 21);
-
-                            typicalRequestTime = t;
+                            typicalRequestTime = new TimeSpan((elapsedTime.Ticks / packetCounter + (typicalRequestTime.Ticks) * 20) / 21);
 
                             lastRequestTime = DateTime.Now;
                             packetCounter = 0;
@@ -447,10 +443,9 @@ namespace Talvevan.MelreNor.Obmenex.Connection
 
             if (size > 1 && frameStatus == 0)
             {
-                byte[] aduByteArray = new byte[size];
-                Marshal.Copy(adu, aduByteArray, 0, size);
-                packetByteArray = aduByteArray;
-                switch (aduByteArray[0])
+                packetByteArray = new byte[size];
+                Marshal.Copy(adu, packetByteArray, 0, size);
+                switch (packetByteArray[0])
                 {
                     case 1:
                         receivePacketInfo.frameType = ObmenexLinkFrameType.RequestExpectingReply;
@@ -577,8 +572,7 @@ namespace Talvevan.MelreNor.Obmenex.Connection
                             // and length 0.
                             receivePacketInfo.packetId = sendPacketInfo.packetId;
 
-                            byte[] packet = new byte[0];
-                            receivePacketInfo.packet = packet;
+                            receivePacketInfo.packet = new byte[0];
                             receivePacketInfo.frameType = ObmenexLinkFrameType.ReplyTimeout;
 
 

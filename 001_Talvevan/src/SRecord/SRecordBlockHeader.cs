@@ -49,17 +49,8 @@ namespace Talvevan.SRecord
             // makes GetString throw.
             get 
             {
-                // The string to be returned.
-                string File;
-
-                // Create the encoder used to convert bytes to characters.
-                ASCIIEncoding AsciiEncoding = new ASCIIEncoding();
-
                 // Convert the raw bytes to characters.
-                File = AsciiEncoding.GetString(this.Data);               
-
-                // Return the file name.
-                return File; 
+                return new ASCIIEncoding().GetString(this.Data);
             }
         }
 

@@ -37,9 +37,7 @@ namespace Talvevan.SRecord
                 // byte order, least significant byte first on the usual x86 Windows PCs.
                 Array.Copy(base.Data, 0, ChecksumBytes, 0, ChecksumBytes.Length);
 
-                UInt16 i = BitConverter.ToUInt16(ChecksumBytes, 0);
-
-                return (i);
+                return BitConverter.ToUInt16(ChecksumBytes, 0);
             }
         }
 
@@ -56,9 +54,7 @@ namespace Talvevan.SRecord
                 // 0x00018000.
                 Array.Copy(base.Data, 2, AddressBytes, 0, AddressBytes.Length);
 
-                UInt32 i = BitConverter.ToUInt32(AddressBytes, 0);
-
-                return (i);
+                return BitConverter.ToUInt32(AddressBytes, 0);
             }
         }
 
@@ -146,15 +142,10 @@ namespace Talvevan.SRecord
         {
             get
             {
-                string i;
-                System.Text.ASCIIEncoding j = new ASCIIEncoding();
-
                 // Reads one byte fewer than the length byte: with Data[12] = 5, bytes 13 to 16
                 // become a four-character string; a length byte of 0 gives a count of -1 and
                 // GetString throws, and bytes above 0x7F decode as '?'.
-                i = j.GetString(base.Data, 13, DefaultModelNumberSizeBytes - 1);
-
-                return (i);
+                return new ASCIIEncoding().GetString(base.Data, 13, DefaultModelNumberSizeBytes - 1);
             }
         }
 
