@@ -30,7 +30,7 @@ namespace Talvevan.Obmenex.Frames
         /// <summary>
         /// The Adu Header of the software reset request.
         /// </summary>
-        private static byte[] Adu = { 0x03, 0xEF, 0x22, 0x33, 0x44, 0x55 };
+        private static byte[] AduHeader = { 0x03, 0xEF, 0x22, 0x33, 0x44, 0x55 };
 
         #endregion
 
@@ -41,11 +41,11 @@ namespace Talvevan.Obmenex.Frames
         /// followed by a setting of a valid destination and IsBroadcast
         /// define the ADU destination.
         /// </summary>
-        public SoftwareResetRequest() : base(SoftwareResetRequest.Adu)
+        public SoftwareResetRequest() : base(SoftwareResetRequest.AduHeader)
         {
             // It is built with the not-expecting-reply frame type, as SwitchToBootRequest is.
-            // Its six header bytes come from the static Adu array passed to the base constructor,
-            // so every instance starts from that same array.
+            // Its six header bytes come from the static AduHeader array passed to the base
+            // constructor, so every instance starts from that same array.
             this.LduFrameType = ObmenexLduFrame.eLduFrameType.eLDU_FRAME_TYPE_DATA_NOT_EXPECTING_REPLY;
         }
 
@@ -80,7 +80,7 @@ namespace Talvevan.Obmenex.Frames
         /// The Adu Header describing the type of S-Record Block the verification
         /// is being sent for.
         /// </summary>
-        private static byte[] Adu = { 0x01, 0xEE, 0x12, 0x34, 0x56, 0x78 };
+        private static byte[] AduHeader = { 0x01, 0xEE, 0x12, 0x34, 0x56, 0x78 };
 
         #endregion
 
@@ -91,7 +91,7 @@ namespace Talvevan.Obmenex.Frames
         /// followed by a setting of a valid destination and IsBroadcast
         /// define the ADU destination.
         /// </summary>
-        public VerifyApplicationRequest() : base(VerifyApplicationRequest.Adu)
+        public VerifyApplicationRequest() : base(VerifyApplicationRequest.AduHeader)
         {
             // Expects a reply. The header begins with the same two bytes as
             // BootloaderStatusRequest's and adds four more, so the two frames differ only in those
@@ -127,7 +127,7 @@ namespace Talvevan.Obmenex.Frames
         /// <summary>
         /// The Adu Header of the erase application request.
         /// </summary>
-        private static byte[] Adu = { 0x01, 0xEC }; 
+        private static byte[] AduHeader = { 0x01, 0xEC }; 
         
         #endregion
 
@@ -138,7 +138,7 @@ namespace Talvevan.Obmenex.Frames
         /// followed by a setting of a valid destination and IsBroadcast
         /// define the ADU destination.
         /// </summary>
-        public EraseApplicationRequest() : base(EraseApplicationRequest.Adu)
+        public EraseApplicationRequest() : base(EraseApplicationRequest.AduHeader)
         {
             // Expects a reply; its header is only two bytes, with nothing after them.
             this.LduFrameType = ObmenexLduFrame.eLduFrameType.eLDU_FRAME_TYPE_DATA_EXPECTING_REPLY;
@@ -172,7 +172,7 @@ namespace Talvevan.Obmenex.Frames
         /// <summary>
         /// The Adu Header of the bootloader status request.
         /// </summary>
-        private static byte[] Adu = { 0x01, 0xEE };
+        private static byte[] AduHeader = { 0x01, 0xEE };
 
         #endregion
 
@@ -184,7 +184,7 @@ namespace Talvevan.Obmenex.Frames
         /// define the ADU destination.
         /// </summary>
         public BootloaderStatusRequest()
-            : base(BootloaderStatusRequest.Adu)
+            : base(BootloaderStatusRequest.AduHeader)
         {
             // Expects a reply. Its two header bytes are identical to the first two of
             // VerifyApplicationRequest, so the header length is what separates the two.
@@ -292,7 +292,7 @@ namespace Talvevan.Obmenex.Frames
         /// <summary>
         /// The Adu Header of the switch to boot request.
         /// </summary>
-        private static byte[] Adu = { 0x03, 0xEB };
+        private static byte[] AduHeader = { 0x03, 0xEB };
 
         #endregion
 
@@ -301,7 +301,7 @@ namespace Talvevan.Obmenex.Frames
         /// <summary>
         /// The Constructor for the SwitchToBootRequest.
         /// </summary>
-        public SwitchToBootRequest() : base(SwitchToBootRequest.Adu)
+        public SwitchToBootRequest() : base(SwitchToBootRequest.AduHeader)
         {
             this.LduFrameType = ObmenexLduFrame.eLduFrameType.eLDU_FRAME_TYPE_DATA_NOT_EXPECTING_REPLY;
         }
