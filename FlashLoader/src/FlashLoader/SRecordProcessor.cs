@@ -52,8 +52,8 @@ namespace Talvevan.FlashLoader
         /// </summary>
         private StreamReader Reader;
         /// <summary>
-        /// Created once by DiscoverNetwork and reused for discovery and every request of the
-        /// update; it is set back to null only when it fails to open.
+        /// Created by DiscoverNetwork when there is none or it is closed, and reused for discovery
+        /// and every request of the update; it is set back to null when it fails to open.
         /// </summary>
         private ObmenexConnection Connection;
         private Thread UpdateThread;
